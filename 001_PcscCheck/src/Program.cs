@@ -29,6 +29,21 @@ namespace PcscCheck
         private bool is_elevated = false;
 
         /// <summary>
+        /// Each value is the letter of the short option in getopt's option string, so that short
+        /// and long options give the same code.
+        /// </summary>
+        enum KnownOptions
+        {
+            NO_DIAGNOSTICS = 'n',
+            ELEVATE = 'e',
+            QUIET = 'q',
+            VERBOSE = 'v',
+            CONSOLE = 'c',
+            PAUSE = 'p',
+            HELP = 'h'
+        }
+
+        /// <summary>
         /// Windows Forms needs the main thread to be single-threaded apartment.
         /// </summary>
         [STAThread]
@@ -340,6 +355,10 @@ namespace PcscCheck
                         int l;
                         if ((optArg != null) && int.TryParse(optArg, out l))
                             Logger.ConsoleLevel = Logger.IntToLevel(l);
+                        break;
+
+                    case KnownOptions.PAUSE:
+                        // SystemConsole.ReadArgs has already taken it.
                         break;
 
                     case KnownOptions.HELP:
