@@ -35,9 +35,13 @@ namespace Tests
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             info.RedirectStandardInput = true;
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-            info.EnvironmentVariables.Remove("windir");
-            info.EnvironmentVariables.Remove("WINSCARD_READERS");
+            // Without a registry of its own, the process runs on the computer laid out in this one.
+            if (registry != null)
+            {
+                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+                info.EnvironmentVariables.Remove("windir");
+                info.EnvironmentVariables.Remove("WINSCARD_READERS");
+            }
             if (!display)
                 info.EnvironmentVariables.Remove("DISPLAY");
             return Process.Start(info);
