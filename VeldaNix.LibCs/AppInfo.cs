@@ -9,7 +9,11 @@ namespace VeldaNix.LibCs
     /// </summary>
     public static class AppInfo
     {
-        static Assembly Entry
+        /// <summary>
+        /// The program's assembly; this library's when there is no entry assembly (a host that
+        /// loads the program).
+        /// </summary>
+        internal static Assembly Entry
         {
             get { return Assembly.GetEntryAssembly() ?? typeof(AppInfo).Assembly; }
         }

@@ -83,7 +83,7 @@ namespace Tests
             Assert.Contains("        Current version of PcscCheck64.exe is ", result.Output);
             Assert.Contains("ERROR   The Smart Card Service is not installed", result.Output);
             Assert.Contains("INFO    Skipping further PC/SC tests since the Smart Card service is not running", result.Output);
-            Assert.EndsWith("ERROR    Some tests have failed" + Environment.NewLine, result.Output);
+            Assert.True(result.Output.EndsWith("ERROR    Some tests have failed" + Environment.NewLine), result.Output);
             Assert.DoesNotContain("[Info]", result.Output);
         }
 

@@ -259,6 +259,19 @@ namespace PcscCheck
                 lkSCardSvrRestore.Enabled = false;
             }
 
+            if (GetServiceStartType("ScDeviceEnum", out startType))
+            {
+                Logger.Trace("Service {0}: StartType={1}", "ScDeviceEnum", startType);
+                lkScDeviceEnumDisable.Enabled = startType != ServiceStartMode.Disabled;
+                lkScDeviceEnumRestore.Enabled = LoadPreviousServiceStartType("ScDeviceEnum", out previousStartType) && startType != previousStartType;
+            }
+            else
+            {
+                Logger.Trace("Service {0} is unknown", "ScDeviceEnum");
+                lkScDeviceEnumDisable.Enabled = false;
+                lkScDeviceEnumRestore.Enabled = false;
+            }
+
             if (GetServiceStartType("CertPropSvc", out startType))
             {
                 Logger.Trace("Service {0}: StartType={1}", "CertPropSvc", startType);

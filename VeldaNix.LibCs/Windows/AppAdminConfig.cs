@@ -13,7 +13,7 @@ namespace VeldaNix.LibCs.Windows
         {
             get
             {
-                Assembly entry = Assembly.GetEntryAssembly();
+                Assembly entry = AppInfo.Entry;
                 return string.Format("SOFTWARE\\{0}\\{1}",
                     entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company,
                     entry.GetCustomAttribute<AssemblyProductAttribute>().Product);

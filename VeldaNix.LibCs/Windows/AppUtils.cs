@@ -16,7 +16,7 @@ namespace VeldaNix.LibCs.Windows
         {
             HashSet<string> seen = new HashSet<string>();
             Queue<Assembly> pending = new Queue<Assembly>();
-            pending.Enqueue(Assembly.GetEntryAssembly());
+            pending.Enqueue(AppInfo.Entry);
 
             while (pending.Count > 0)
             {
@@ -59,7 +59,7 @@ namespace VeldaNix.LibCs.Windows
         /// </summary>
         public static string ApplicationTitle(bool withVersion)
         {
-            Assembly entry = Assembly.GetEntryAssembly();
+            Assembly entry = AppInfo.Entry;
             string title = string.Format("{0} {1}",
                 entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company,
                 entry.GetCustomAttribute<AssemblyProductAttribute>().Product);

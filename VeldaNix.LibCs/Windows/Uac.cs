@@ -26,7 +26,7 @@ namespace VeldaNix.LibCs.Windows
         /// </summary>
         public bool RunAsAdmin(string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo(Assembly.GetEntryAssembly().Location);
+            ProcessStartInfo info = new ProcessStartInfo(AppInfo.Entry.Location);
             info.Arguments = string.Join(" ", args.Select(a => "\"" + a + "\""));
             info.Verb = "runas";
             info.UseShellExecute = true;

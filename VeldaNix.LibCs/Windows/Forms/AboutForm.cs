@@ -23,7 +23,7 @@ namespace VeldaNix.LibCs.Windows.Forms
     {
         AboutForm(FormStyle style)
         {
-            Assembly entry = Assembly.GetEntryAssembly();
+            Assembly entry = AppInfo.Entry;
             string company = entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company;
             AssemblyCopyrightAttribute copyright = entry.GetCustomAttribute<AssemblyCopyrightAttribute>();
 
