@@ -30,10 +30,13 @@ namespace Tests
         string advice;
         List<Told> told = new List<Told>();
 
-        void Run(JObject computer, Action<JObject> versions = null, bool elevated = true)
+        /// <summary>
+        /// Without a server, the versions server answers 404.
+        /// </summary>
+        void Run(JObject computer, Action<JObject> versions = null, bool elevated = true, bool server = true)
         {
             Computer.LayOut(computer);
-            Computer.Publish(versions ?? (v => { }));
+            Computer.Publish(server ? versions ?? (v => { }) : null);
             PcscChecklist checklist = new PcscChecklist();
             checklist.Teller = (gravity, caption, advices) => told.Add(new Told { Gravity = gravity, Caption = caption, Advices = advices });
             checklist.IsElevated = elevated;
@@ -108,11 +111,8 @@ namespace Tests
             Assert.Null(advice);
 
             told.Clear();
-            Computer.LayOut(Computer.Default());
-            Computer.Publish(null);
-            PcscChecklist checklist = new PcscChecklist();
-            checklist.Teller = (gravity, caption, advices) => told.Add(new Told { Gravity = gravity, Caption = caption, Advices = advices });
-            Assert.Equal(ResultE.Success, checklist.Run(out advice));
+            Run(Computer.Default(), server: false);
+            Assert.Equal(ResultE.Success, result);
             AssertTold(GravityE.None, "Version of USB PC/SC driver is 2.1.4.0");
             AssertTold(GravityE.None, "Version of PC/SC Bridge service is 1.0.0.0");
             Assert.DoesNotContain(told, t => t.Caption.EndsWith("(OK)") || t.Caption.Contains("outdated"));
@@ -275,21 +275,20 @@ namespace Tests
         [Fact]
         public void Console_PrintsTheResultAndTheAdvice()
         {
-            Computer.LayOut(Computer.Default());
             Computer.Publish(v => { });
-            using (Process process = ProgramTests.Start("PcscCheck64.exe", "-cq", null))
+            Dictionary<JObject, string> printed = new Dictionary<JObject, string> {
+                { Computer.Default(), "SUCCCESS All tests have been run successfully" },
+                { Change(c => c["readers"] = new JObject { ["VeldaNix SpringCore Contact 0"] = "" }), "WARNING  Some tests have not been run" +
+                    Environment.NewLine + "Insert a smart card in any of the VeldaNix PC/SC readers, and run the test again." }
+            };
+            foreach (KeyValuePair<JObject, string> computer in printed)
             {
-                Assert.Equal("SUCCCESS All tests have been run successfully", process.StandardOutput.ReadToEnd().Trim());
-                process.WaitForExit();
-            }
-
-            Computer.LayOut(Change(c => c["readers"] = new JObject { ["VeldaNix SpringCore Contact 0"] = "" }));
-            using (Process process = ProgramTests.Start("PcscCheck64.exe", "-cq", null))
-            {
-                Assert.Equal("WARNING  Some tests have not been run" + Environment.NewLine +
-                    "Insert a smart card in any of the VeldaNix PC/SC readers, and run the test again.",
-                    process.StandardOutput.ReadToEnd().Trim());
-                process.WaitForExit();
+                Computer.LayOut(computer.Key);
+                using (Process process = ProgramTests.Start("PcscCheck64.exe", "-cq", null))
+                {
+                    Assert.Equal(computer.Value, process.StandardOutput.ReadToEnd().Trim());
+                    process.WaitForExit();
+                }
             }
         }
     }
