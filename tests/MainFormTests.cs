@@ -21,7 +21,6 @@ namespace Tests
     public class MainFormTests : IDisposable
     {
         MainForm form;
-        readonly Thread thread;
 
         void Open(JObject computer, bool elevated = true, bool run = true, bool quiet = false)
         {
