@@ -19,6 +19,19 @@ namespace VeldaNix.LibCs
         }
 
         /// <summary>
+        /// The company and the product named by the program's assembly attributes.
+        /// </summary>
+        internal static string Company
+        {
+            get { return Entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company; }
+        }
+
+        internal static string Product
+        {
+            get { return Entry.GetCustomAttribute<AssemblyProductAttribute>().Product; }
+        }
+
+        /// <summary>
         /// Major.minor.build, e.g. "1.2.0".
         /// </summary>
         public static string Version

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 using Microsoft.Win32;
 
 namespace VeldaNix.LibCs.Windows
@@ -11,13 +9,7 @@ namespace VeldaNix.LibCs.Windows
     {
         static string KeyName
         {
-            get
-            {
-                Assembly entry = AppInfo.Entry;
-                return string.Format("SOFTWARE\\{0}\\{1}",
-                    entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company,
-                    entry.GetCustomAttribute<AssemblyProductAttribute>().Product);
-            }
+            get { return string.Format("SOFTWARE\\{0}\\{1}", AppInfo.Company, AppInfo.Product); }
         }
 
         public static int ReadInteger(string name, int defaultValue)

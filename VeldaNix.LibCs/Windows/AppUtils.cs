@@ -59,10 +59,7 @@ namespace VeldaNix.LibCs.Windows
         /// </summary>
         public static string ApplicationTitle(bool withVersion)
         {
-            Assembly entry = AppInfo.Entry;
-            string title = string.Format("{0} {1}",
-                entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company,
-                entry.GetCustomAttribute<AssemblyProductAttribute>().Product);
+            string title = string.Format("{0} {1}", AppInfo.Company, AppInfo.Product);
             if (withVersion)
                 title += " " + AppInfo.Version;
             return title;

@@ -24,7 +24,6 @@ namespace VeldaNix.LibCs.Windows.Forms
         AboutForm(FormStyle style)
         {
             Assembly entry = AppInfo.Entry;
-            string company = entry.GetCustomAttribute<AssemblyCompanyAttribute>().Company;
             AssemblyCopyrightAttribute copyright = entry.GetCustomAttribute<AssemblyCopyrightAttribute>();
 
             Text = "About " + AppUtils.ApplicationTitle(false);
@@ -49,7 +48,7 @@ namespace VeldaNix.LibCs.Windows.Forms
             Label details = new Label();
             details.Location = new Point(12, 76);
             details.Size = new Size(376, 64);
-            details.Text = string.Format("Version {0}\n{1}{2}", AppInfo.FullVersion, company,
+            details.Text = string.Format("Version {0}\n{1}{2}", AppInfo.FullVersion, AppInfo.Company,
                 (copyright != null) ? "\n" + copyright.Copyright : "");
 
             Button ok = new Button();
