@@ -29,6 +29,7 @@ namespace Tests
         ResultE result;
         string advice;
         List<Told> told = new List<Told>();
+        Action<string> whenTold;
 
         /// <summary>
         /// Without a server, the versions server answers 404.
@@ -38,7 +39,12 @@ namespace Tests
             Computer.LayOut(computer);
             Computer.Publish(server ? versions ?? (v => { }) : null);
             PcscChecklist checklist = new PcscChecklist();
-            checklist.Teller = (gravity, caption, advices) => told.Add(new Told { Gravity = gravity, Caption = caption, Advices = advices });
+            checklist.Teller = (gravity, caption, advices) =>
+            {
+                told.Add(new Told { Gravity = gravity, Caption = caption, Advices = advices });
+                if (whenTold != null)
+                    whenTold(caption);
+            };
             checklist.IsElevated = elevated;
             result = checklist.Run(out advice);
         }
@@ -167,7 +173,7 @@ namespace Tests
             AssertTold(GravityE.Error, "The Smart Card Service is disabled or its configuration is invalid");
             Assert.Null(Find("The Smart Card Service is not running"));
             AssertTold(GravityE.Info, "Skipping further PC/SC tests since the Smart Card service is not running");
-            Assert.Equal(ResultE.Warning, result);
+            Assert.Equal(ResultE.Error, result);
 
             told.Clear();
             Run(Change(c => c["services"]["SCardSvr"]["Status"] = "Stopped"));
@@ -222,6 +228,18 @@ namespace Tests
             Run(Change(c => c["refuse"] = new JArray("USER")));
             AssertTold(GravityE.Error, "Impossible to instantiate WINSCARD.DLL with the USER scope");
             AssertTold(GravityE.Info, "Skipping further PC/SC tests since WINSCARD.DLL is not usable with the USER scope");
+            Assert.Null(Find("SCardTransmit is working correctly"));
+            Assert.Equal(ResultE.Error, result);
+
+            // PC/SC stops answering after the scope tests, before the readers are counted.
+            told.Clear();
+            whenTold = caption =>
+            {
+                if (caption == "Impossible to instantiate WINSCARD.DLL with the SYSTEM scope")
+                    Environment.SetEnvironmentVariable("WINSCARD_REFUSE", "USER,TERMINAL,SYSTEM");
+            };
+            Run(Change(c => c["refuse"] = new JArray("SYSTEM")));
+            AssertTold(GravityE.Error, "Failed to enumerate the PC/SC readers");
             Assert.Null(Find("SCardTransmit is working correctly"));
             Assert.Equal(ResultE.Error, result);
         }

@@ -340,9 +340,11 @@ namespace PcscCheck
                 // The constructor does not check that the service exists. Reading StartType throws
                 // for an unknown service, and that is reported as false with a placeholder of
                 // Disabled.
-                ServiceController controller = new ServiceController(ServiceName);
-                ServiceStartType = controller.StartType;
-                return true;
+                using (ServiceController controller = new ServiceController(ServiceName))
+                {
+                    ServiceStartType = controller.StartType;
+                    return true;
+                }
             }
             catch
             {
@@ -448,13 +450,15 @@ namespace PcscCheck
             Logger.Trace("Starting service '{0}'", serviceName);
             try
             {
-                ServiceController controller = new ServiceController(serviceName);
-                Logger.Trace("\tStartType={0}", controller.StartType.ToString());
-                Logger.Trace("\tStatus={0}", controller.Status.ToString());
-                // Start only issues the request and does not wait for the service to reach
-                // Running.
-                controller.Start();
-                return true;
+                using (ServiceController controller = new ServiceController(serviceName))
+                {
+                    Logger.Trace("\tStartType={0}", controller.StartType.ToString());
+                    Logger.Trace("\tStatus={0}", controller.Status.ToString());
+                    // Start only issues the request and does not wait for the service to reach
+                    // Running.
+                    controller.Start();
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -469,12 +473,14 @@ namespace PcscCheck
             Logger.Trace("Stopping service '{0}'", serviceName);
             try
             {
-                ServiceController controller = new ServiceController(serviceName);
-                Logger.Trace("\tStartType={0}", controller.StartType.ToString());
-                Logger.Trace("\tStatus={0}", controller.Status.ToString());
-                // Stop only issues the request and does not wait for the service to reach Stopped.
-                controller.Stop();
-                return true;
+                using (ServiceController controller = new ServiceController(serviceName))
+                {
+                    Logger.Trace("\tStartType={0}", controller.StartType.ToString());
+                    Logger.Trace("\tStatus={0}", controller.Status.ToString());
+                    // Stop only issues the request and does not wait for the service to reach Stopped.
+                    controller.Stop();
+                    return true;
+                }
             }
             catch (Exception ex)
             {

@@ -106,6 +106,9 @@ namespace PcscCheck
         [DllImport("kernel32.dll")]
         static extern bool TerminateThread(IntPtr hThread, uint dwExitCode);
 
+        [DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
+
         const uint SCARD_S_SUCCESS = 0x00000000;
         const uint SCARD_E_SHARING_VIOLATION = 0x8010000B;
         const uint SCARD_E_NO_READERS_AVAILABLE = 0x8010002E;
@@ -155,6 +158,11 @@ namespace PcscCheck
 
             public ManualResetEvent Event;
             public ResultE Result;
+
+            /// <summary>
+            /// The worker's thread id as the OS knows it, which KillThread looks for.
+            /// </summary>
+            public int ThreadId;
         }
 
         #endregion
@@ -353,12 +361,11 @@ namespace PcscCheck
                         "For correct operation, please launch SERVICES.MSC, locate the Smart Card service and set appropriate startup type.",
                         "You may also use the 'Smart Card Service: set startup type to Automatic' link in the Admin mode/Advanced panel."
                     });
-                    // A disabled or invalid start type is reported with Error gravity, but it only
-                    // raises the result to Warning. A service that is not running then adds no
-                    // message of its own, because the check that follows covers only Automatic and
-                    // Manual.
-                    if (result < ResultE.Warning)
-                        result = ResultE.Warning;
+                    // A disabled or invalid start type raises the result to Error. A service that
+                    // is not running then adds no message of its own, because the check that
+                    // follows covers only Automatic and Manual.
+                    if (result < ResultE.Error)
+                        result = ResultE.Error;
                 }
 
                 // If the service is not running, all PC/SC tests below are skipped.
@@ -606,6 +613,8 @@ namespace PcscCheck
                             "Please run the test again.",
                             "If the problem persists, contact VeldaNix Support."
                         });
+                        if (result < ResultE.Error)
+                            result = ResultE.Error;
                     }
                     else if ((NumVeldaNixReaders + NumCustomerReaders) == 0)
                     {
@@ -934,11 +943,13 @@ namespace PcscCheck
 
         static string GetServiceInstallPath(string ServiceName)
         {
-            RegistryKey Key = Registry.LocalMachine.OpenSubKey(string.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", ServiceName));
-            if (Key.GetValue("ImagePath") == null)
-                return null;
+            using (RegistryKey Key = Registry.LocalMachine.OpenSubKey(string.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", ServiceName)))
+            {
+                if (Key.GetValue("ImagePath") == null)
+                    return null;
 
-            return Key.GetValue("ImagePath").ToString();
+                return Key.GetValue("ImagePath").ToString();
+            }
         }
 
         /// <summary>
@@ -953,9 +964,10 @@ namespace PcscCheck
             ServiceStartType = ServiceStartMode.Disabled;
             ServiceRunning = false;
 
+            ServiceController Srv = null;
             try
             {
-                ServiceController Srv = new ServiceController(ServiceName);
+                Srv = new ServiceController(ServiceName);
                 ServiceControllerStatus ServiceStatus = Srv.Status;
                 ServiceStartType = Srv.StartType;
 
@@ -990,6 +1002,11 @@ namespace PcscCheck
                     Logger.Warning("Exception {0} while trying to access service {1}", ex.Message, ServiceName);
                 else
                     Logger.Info("Service {0} is not installed", ServiceName);
+            }
+            finally
+            {
+                if (Srv != null)
+                    Srv.Dispose();
             }
         }
 
@@ -1399,6 +1416,10 @@ namespace PcscCheck
         void TestPcscProc(object o)
         {
             TestPcscParameters p = (TestPcscParameters)(o);
+            // The OS thread id, not ManagedThreadId: KillThread matches it against ProcessThread.Id.
+#pragma warning disable 618
+            p.ThreadId = AppDomain.GetCurrentThreadId();
+#pragma warning restore 618
 
             try
             {
@@ -1427,9 +1448,9 @@ namespace PcscCheck
         {
             foreach (System.Diagnostics.ProcessThread t in System.Diagnostics.Process.GetCurrentProcess().Threads)
             {
-                // 0x0001 is the access right passed to OpenThread. The handle is opened for every
-                // thread in the process, but TerminateThread is called only on the one whose id
-                // matches.
+                // 0x0001 is the access right passed to OpenThread. The handle is opened and closed
+                // for every thread in the process, but TerminateThread is called only on the one
+                // whose id matches.
                 IntPtr p = OpenThread(0x0001, false, (uint)t.Id);
                 if (t.Id == ThreadId)
                 {
@@ -1442,6 +1463,7 @@ namespace PcscCheck
                         Logger.Error(e.Message);
                     }
                 }
+                CloseHandle(p);
             }
         }
 
@@ -1475,7 +1497,7 @@ namespace PcscCheck
             }
 
             Logger.Error("Timeout during PC/SC operation!");
-            KillThread(t.ManagedThreadId);
+            KillThread(p.ThreadId);
 
             p.Event.Close();
             return ResultE.Error;
@@ -1504,7 +1526,7 @@ namespace PcscCheck
             else
             {
                 Logger.Error("Timeout during PC/SC operation!");
-                KillThread(t.ManagedThreadId);
+                KillThread(p.ThreadId);
 
                 p.Event.Close();
                 return ResultE.Error;
