@@ -415,6 +415,7 @@ namespace VeldaNix.GoogleVas
             this.Request.GiftCards = configReader.ReadBoolean("request_gift_cards", false);
             this.Request.EventTickets = configReader.ReadBoolean("request_event_tickets", false);
             this.Request.Flights = configReader.ReadBoolean("request_flights", false);
+            this.Request.Transit = configReader.ReadBoolean("request_transit", false);
 
             this.Capabilities.Standalone = configReader.ReadBoolean("capabilities_standalone", false);
             this.Capabilities.SemiIntegrated = configReader.ReadBoolean("capabilities_semi_integrated", false);
