@@ -9,8 +9,10 @@ namespace Tests
 {
     /// <summary>
     /// PcscCheck64.exe started under Mono, as a user starts it, on an empty stand-in computer (a
-    /// registry of its own, no Windows folder, no readers).
+    /// registry of its own, no Windows folder, no readers). In the Computer collection: the
+    /// versions server and the environment are the other tests' too.
     /// </summary>
+    [Collection("Computer")]
     public class ProgramTests : IDisposable
     {
         readonly string registry = Path.Combine(Path.GetTempPath(), "reg-" + Guid.NewGuid().ToString("N"));
