@@ -198,11 +198,10 @@ namespace PcscCheck
             Tell(GravityE.None, string.Format("Current version of {0} is {1}", AppInfo.ExecutableName, AppInfo.FullVersion));
 
             // Dirty!
-            bool _temp;
             // The outcome of this USER-scope call is thrown away. It only adds the list of PC/SC
             // readers to the log before the version checks. The same test is run again later, and
             // that run decides the result.
-            TestPcscContextAndReaders(0, out _temp);
+            TestPcscContextAndReaders(SCARD_SCOPE_USER, out _);
 
             GetPublishedVersions();
 
@@ -504,7 +503,7 @@ namespace PcscCheck
                 // We must clean up thing ourselves in case of freeze...
 
                 bool SuccessUser;
-                TestPcscContextAndReaders(0, out SuccessUser);
+                TestPcscContextAndReaders(SCARD_SCOPE_USER, out SuccessUser);
                 if (!SuccessUser)
                 {
                     Tell(GravityE.Error, "Impossible to instantiate WINSCARD.DLL with the USER scope", new string[] {
@@ -517,7 +516,7 @@ namespace PcscCheck
                 }
 
                 bool SuccessTerminal;
-                TestPcscContextAndReaders(1, out SuccessTerminal);
+                TestPcscContextAndReaders(SCARD_SCOPE_TERMINAL, out SuccessTerminal);
                 if (!SuccessTerminal)
                 {
                     // A TERMINAL-scope failure is an error only inside a Terminal Server session.
@@ -551,7 +550,7 @@ namespace PcscCheck
                 }
 
                 bool SuccessSystem;
-                TestPcscContextAndReaders(2, out SuccessSystem);
+                TestPcscContextAndReaders(SCARD_SCOPE_SYSTEM, out SuccessSystem);
                 if (!SuccessSystem)
                 {
                     if (SystemInformation.TerminalServerSession)
@@ -599,11 +598,11 @@ namespace PcscCheck
                     // The widest scope that worked is used for the later tests, preferring SYSTEM
                     // over TERMINAL over USER. USER is known to work on this path, so the scope is
                     // never one that failed.
-                    uint scope = 0;
+                    uint scope = SCARD_SCOPE_USER;
                     if (SuccessTerminal)
-                        scope = 1;
+                        scope = SCARD_SCOPE_TERMINAL;
                     if (SuccessSystem)
-                        scope = 2;
+                        scope = SCARD_SCOPE_SYSTEM;
 
                     int NumVeldaNixReaders, NumCustomerReaders;
                     if (!CountVeldaNixPcscReaders(scope, out NumVeldaNixReaders, out NumCustomerReaders))
@@ -865,10 +864,10 @@ namespace PcscCheck
 
         /* Exploration of Windows drivers. */
 
-        void ExploreDrivers(out Drivers.DriverInfo UsbPcscDriverVersion, out Drivers.DriverInfo NetPcscDriverVersion)
+        void ExploreDrivers(out Drivers.DriverInfo UsbPcscDriverInfo, out Drivers.DriverInfo NetPcscDriverInfo)
         {
-            UsbPcscDriverVersion = null;
-            NetPcscDriverVersion = null;
+            UsbPcscDriverInfo = null;
+            NetPcscDriverInfo = null;
 
             Logger.Info("Exploring installed drivers...");
             Drivers.DriverInfo[] driversList = VeldaNix.LibCs.Windows.Drivers.EnumDrivers().ToArray();
@@ -883,20 +882,20 @@ namespace PcscCheck
                         // When several entries have the same service name, the one kept is the one
                         // CompareVersions ranks newer, using the same sign rule as the version
                         // checks in Run.
-                        if (UsbPcscDriverVersion == null || (AppInfo.CompareVersions(UsbPcscDriverVersion.Version, driverInfo.Version) > 0))
-                            UsbPcscDriverVersion = driverInfo;
+                        if (UsbPcscDriverInfo == null || (AppInfo.CompareVersions(UsbPcscDriverInfo.Version, driverInfo.Version) > 0))
+                            UsbPcscDriverInfo = driverInfo;
                     }
                     else if (driverInfo.Name.ToLower() == VeldaNixPcscDriverService.ToLower())
                     {
-                        if (NetPcscDriverVersion == null || (AppInfo.CompareVersions(NetPcscDriverVersion.Version, driverInfo.Version) > 0))
-                            NetPcscDriverVersion = driverInfo;
+                        if (NetPcscDriverInfo == null || (AppInfo.CompareVersions(NetPcscDriverInfo.Version, driverInfo.Version) > 0))
+                            NetPcscDriverInfo = driverInfo;
                     }
                 }
             }
-            if (UsbPcscDriverVersion != null)
-                Logger.Info("Driver {0} has version {1} ({2})", UsbPcscDriverVersion.Name, UsbPcscDriverVersion.Version, UsbPcscDriverVersion.Date);
-            if (NetPcscDriverVersion != null)
-                Logger.Info("Driver {0} has version {1} ({2})", NetPcscDriverVersion.Name, NetPcscDriverVersion.Version, NetPcscDriverVersion.Date);
+            if (UsbPcscDriverInfo != null)
+                Logger.Info("Driver {0} has version {1} ({2})", UsbPcscDriverInfo.Name, UsbPcscDriverInfo.Version, UsbPcscDriverInfo.Date);
+            if (NetPcscDriverInfo != null)
+                Logger.Info("Driver {0} has version {1} ({2})", NetPcscDriverInfo.Name, NetPcscDriverInfo.Version, NetPcscDriverInfo.Date);
         }
 
         #endregion        
@@ -909,36 +908,27 @@ namespace PcscCheck
 
         void GetPcscServiceState(out bool ServiceInstalled, out ServiceStartMode ServiceStartType, out bool ServiceRunning)
         {
-            FileVersionInfo ServiceVersion;
-            GetServiceServiceState(SCardSvr, out ServiceInstalled, out ServiceVersion, out ServiceStartType, out ServiceRunning);
+            GetServiceServiceState(SCardSvr, out ServiceInstalled, out _, out ServiceStartType, out ServiceRunning);
         }
 
         void GetCertificatePropagationServiceState(out bool ServiceInstalled, out ServiceStartMode ServiceStartType)
         {
-            FileVersionInfo ServiceVersion;
-            bool ServiceRunning;
-            GetServiceServiceState(CertPropSvc, out ServiceInstalled, out ServiceVersion, out ServiceStartType, out ServiceRunning);
+            GetServiceServiceState(CertPropSvc, out ServiceInstalled, out _, out ServiceStartType, out _);
         }
 
         void GetSmartCardDeviceEnumerationServiceState(out bool ServiceInstalled, out ServiceStartMode ServiceStartType)
         {
-            FileVersionInfo ServiceVersion;
-            bool ServiceRunning;
-            GetServiceServiceState(ScDeviceEnumSvc, out ServiceInstalled, out ServiceVersion, out ServiceStartType, out ServiceRunning);
+            GetServiceServiceState(ScDeviceEnumSvc, out ServiceInstalled, out _, out ServiceStartType, out _);
         }
 
         void GetBridgeServiceState(out bool ServiceInstalled, out FileVersionInfo ServiceVersion)
         {
-            ServiceStartMode ServiceStartType;
-            bool ServiceRunning;
-            GetServiceServiceState("VeldaNixPcscBridge", out ServiceInstalled, out ServiceVersion, out ServiceStartType, out ServiceRunning);
+            GetServiceServiceState("VeldaNixPcscBridge", out ServiceInstalled, out ServiceVersion, out _, out _);
         }
 
         void GetCompanionServiceState(out bool ServiceInstalled, out FileVersionInfo ServiceVersion)
         {
-            ServiceStartMode ServiceStartType;
-            bool ServiceRunning;
-            GetServiceServiceState("VeldaNixCompanionSvc", out ServiceInstalled, out ServiceVersion, out ServiceStartType, out ServiceRunning);
+            GetServiceServiceState("VeldaNixCompanionSvc", out ServiceInstalled, out ServiceVersion, out _, out _);
         }
 
         static string GetServiceInstallPath(string ServiceName)
@@ -986,7 +976,7 @@ namespace PcscCheck
                     {
                         ServiceVersion = FileVersionInfo.GetVersionInfo(ServicePath);
                         if (ServiceVersion != null)
-                            Logger.Info(@"	Version={0}", ServiceVersion.FileVersion);
+                            Logger.Info("\tVersion={0}", ServiceVersion.FileVersion);
                     }
                 }
 
