@@ -79,7 +79,7 @@ namespace PcscCheck
             int start = eDiagnostics.Text.Length;
             eDiagnostics.AppendText(line);
             eDiagnostics.Select(start, line.Length);
-            eDiagnostics.SelectionFont = new Font("Consolas", (float)size, style);
+            eDiagnostics.SelectionFont = new Font("Consolas", size, style);
             eDiagnostics.SelectionBackColor = backColor;
             eDiagnostics.SelectionColor = frontColor;
             // The styling is applied before the newline is appended, and the selection is cleared

@@ -694,7 +694,6 @@ namespace VeldaNix.GoogleVas
             }
             else if (fieldType == typeof(bool))
             {
-                configReader.ReadBoolean(Name, false);
                 SetFieldValue(Name, configReader.ReadBoolean(Name, false));
             }
             else if (fieldType == typeof(byte))
@@ -858,7 +857,7 @@ namespace VeldaNix.GoogleVas
             cfgFile.WriteName("[general]");
             cfgFile.WriteString("product", "score-full");
             cfgFile.WriteName("[raw]");
-            WriteRegister(cfgFile, 0x0310, (byte)0xD2);
+            WriteRegister(cfgFile, 0x0310, 0xD2);
             WriteRegister(cfgFile, 0x0313, config.CollectorId_4);
 
             /* The test report harness needs OwnerPublicKeyKeyId (sent by the Google terminal event),
@@ -907,9 +906,8 @@ namespace VeldaNix.GoogleVas
             else
                 WriteRegister(cfgFile, currentRegister++, "");
 
-            // The cast selects the 16-bit ToHex overload, so the code is written as a 16-bit hex
-            // string.
-            WriteRegister(cfgFile, currentRegister++, BinConvert.ToHex((UInt16)config.MerchantCategoryCode));
+            // The code is 16-bit, so ToHex writes it as a 16-bit hex string.
+            WriteRegister(cfgFile, currentRegister++, BinConvert.ToHex(config.MerchantCategoryCode));
 
             WriteRegister(cfgFile, currentRegister++, config.TerminalId);
 
