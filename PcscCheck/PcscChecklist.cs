@@ -1441,19 +1441,19 @@ namespace PcscCheck
                 // 0x0001 is the access right passed to OpenThread. The handle is opened and closed
                 // for every thread in the process, but TerminateThread is called only on the one
                 // whose id matches.
-                IntPtr p = OpenThread(0x0001, false, (uint)t.Id);
+                IntPtr hThread = OpenThread(0x0001, false, (uint)t.Id);
                 if (t.Id == ThreadId)
                 {
                     try
                     {
-                        TerminateThread(p, 1);
+                        TerminateThread(hThread, 1);
                     }
                     catch (Exception e)
                     {
                         Logger.Error(e.Message);
                     }
                 }
-                CloseHandle(p);
+                CloseHandle(hThread);
             }
         }
 
